@@ -8,7 +8,6 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        Application.EnableVisualStyles();
         Application.Run(new JanelaDeDiagnostico(typeof(Program).Assembly.GetName().Version.ToString()));
     }
 }
