@@ -88,6 +88,8 @@ public sealed class JanelaDeDiagnostico : Form
 
     private readonly CancellationTokenSource _cancelamento = new();
 
+    private Task _rodada = Task.CompletedTask;
+
 
 
     /// <summary>
@@ -376,8 +378,9 @@ public sealed class JanelaDeDiagnostico : Form
             // ConfigureAwait(true) brings execution back to the UI thread, because the finally
             // block touches controls. The same token cancels both the queued work and the probes
             // themselves.
-            await Task.Run(() => _executor.ExecutarAsync(sondas, _relatorio, _cancelamento.Token),
-                _cancelamento.Token).ConfigureAwait(true);
+            _rodada = Task.Run(() => _executor.ExecutarAsync(sondas, _relatorio, _cancelamento.Token),
+                _cancelamento.Token);
+            await _rodada.ConfigureAwait(true);
 
         }
 
@@ -586,9 +589,11 @@ public sealed class JanelaDeDiagnostico : Form
 
         {
 
-            // Cancel before disposing so a round still running sees the token and ends in the
-            // OperationCanceledException path. The detector is released only after that.
+            // Cancel, then wait for a round still running on the pool to end, so its probes are
+            // done with the token and the detector before they are released.
             _cancelamento.Cancel();
+
+            Task.WaitAny(_rodada);
 
             _cancelamento.Dispose();
 
