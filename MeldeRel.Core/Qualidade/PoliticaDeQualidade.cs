@@ -10,7 +10,7 @@ public sealed record DegrauDeQualidade(int Fps, int KbpsAlvo, int LarguraMaxima)
     /// <summary>
     /// LarguraMaxima 0 means native width, so only a nonzero value reduces resolution.
     /// </summary>
-    public bool ReduzResolucao => LarguraMaxima != 0;
+    public bool ReduzResolucao => LarguraMaxima != PoliticaDeQualidade.LarguraNativa;
 }
 
 // O que chega da estatistica a cada periodo. A PoliticaDeQualidade e quem le.
